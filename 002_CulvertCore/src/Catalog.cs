@@ -12,7 +12,7 @@ namespace Culvert.Core
         /// <summary>
         /// Outer is always D plus twice Wall in the table below, e.g. ЗК3: 1000 + 2·100 = 1200 mm.
         /// </summary>
-        public int Outer, Wall;
+        public double Outer, Wall;
         /// <summary>Длина звена, объём (м³), масса (т).</summary>
         public IReadOnlyDictionary<int, (double Concrete, double Mass)> Sizes;
 
@@ -31,12 +31,12 @@ namespace Culvert.Core
     {
         public string Mark;
         public int D;
-        public int DBig;
+        public double DBig;
         /// <summary>
         /// As with links, OuterSmall = D + 2·Wall and OuterBig = DBig + 2·Wall, e.g. ЗК14.132 gives
         /// 1200 and 1400 mm.
         /// </summary>
-        public int OuterSmall, OuterBig, Wall;
+        public double OuterSmall, OuterBig, Wall;
         /// <summary>
         /// This is the same 1320 mm as the C size of the lekal blocks БЛ9–БЛ12, which the heads put
         /// under the cone.
@@ -69,16 +69,16 @@ namespace Culvert.Core
         public double MaxFill;
         public LinkSpec Link;
         /// <summary>Шаг труб по центрам, мм.</summary>
-        public int Spacing;
-        public int Width1, Width2;
-        public int Depth;
+        public double Spacing;
+        public double Width1, Width2;
+        public double Depth;
         /// <summary>Возвышение верха основания над отметкой обреза фундамента, мм.</summary>
-        public int CushionRise, CushionHeight, MonolithHeight;
+        public double CushionRise, CushionHeight, MonolithHeight;
         public string Lekal;
         /// <summary>
         /// Any count other than 1, including 0, takes Width2.
         /// </summary>
-        public int Width(int barrels) => barrels == 1 ? Width1 : Width2;
+        public double Width(int barrels) => barrels == 1 ? Width1 : Width2;
     }
 
     /// <summary>
@@ -94,11 +94,11 @@ namespace Culvert.Core
         public string Portal;
         public string[] Wings;                // симметрично влево и вправо
         /// <summary>Ширина портала для одной и для нескольких труб, мм.</summary>
-        public int PortalWidth1, PortalWidth2, WingRun, WingLength;
+        public double PortalWidth1, PortalWidth2, WingRun, WingLength;
         /// <summary>
         /// The D = 750 head has no cone and leaves the wing and clearance fields at zero.
         /// </summary>
-        public int WingSpread, Clear1, WingTop, PortalTop, Below;
+        public double WingSpread, Clear1, WingTop, PortalTop, Below;
         /// <summary>Лекальный блок под конусным звеном.</summary>
         public string ConeLekal;
         public bool PortalOnly => Cone == null;

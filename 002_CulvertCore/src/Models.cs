@@ -155,7 +155,7 @@ namespace Culvert.Core
             }
         }
         /// <summary>Коэффициент строительного подъёма по грунту основания.</summary>
-        public int CamberRatio => Input.Subsoil == SubsoilType.Winter ? 80 : Input.Subsoil == SubsoilType.Clay ? 50 : 0;
+        public int CamberRatio => Input.Subsoil == SubsoilType.Sand ? 80 : Input.Subsoil == SubsoilType.Clay ? 50 : 0;
         /// <summary>Строительный подъём в точке: наибольший в вершине, к концам
         /// трубы убывает по параболе до нуля.</summary>
         public double CamberAt(double x)
@@ -201,7 +201,7 @@ namespace Culvert.Core
         /// <summary>
         /// Any count other than 1 takes PortalWidth2.
         /// </summary>
-        public static int PortalWidth(this HeadSpec h, int barrels) => barrels == 1 ? h.PortalWidth1 : h.PortalWidth2;
+        public static double PortalWidth(this HeadSpec h, int barrels) => barrels == 1 ? h.PortalWidth1 : h.PortalWidth2;
     }
 
 }

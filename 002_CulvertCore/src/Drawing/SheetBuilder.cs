@@ -1530,7 +1530,7 @@ public static class SheetBuilder
             if (d.Camber > 0)
                 notes.Add($"{cpos}. Строительный подъём лотка по оси полотна f = H/{d.CamberRatio} = "
                     + d.FillHeight.ToString("0.00", Ru) + $"/{d.CamberRatio} = " + d.Camber.ToString("0.000", Ru)
-                    + " м (" + (inp.Subsoil == SubsoilType.SandGravel ? "пески, галечник, гравий" : "глины, суглинки, супеси")
+                    + " м (" + (inp.Subsoil == SubsoilType.Sand ? "пески, галечник, гравий" : "глины, суглинки, супеси")
                     + "), см. схему.");
             else
                 notes.Add($"{cpos}. Строительный подъём не назначается (основание — скала).");
