@@ -169,12 +169,12 @@ namespace Culvert.Acad.Drawing
             string pattern; double scaleK;
             switch (h.Kind)
             {
-                case HatchKind.Brick: pattern = "ANSI31"; scaleK = 0.5; break;     // кладка, ГОСТ 2.306
-                case HatchKind.Concrete: pattern = "AR-CONC"; scaleK = 0.02; break; // бетон
-                case HatchKind.Sand: pattern = "AR-SAND"; scaleK = 0.02; break;     // песчаная подушка (мелкие точки)
-                case HatchKind.GravelFine: pattern = "GRAVEL"; scaleK = 0.12; break;// щебень
-                case HatchKind.Pebble: pattern = "GRAVEL"; scaleK = 0.3; break;     // галька (крупнее)
-                case HatchKind.Earth: pattern = "ANSI37"; scaleK = 0.6; break;      // уплотнённый грунт
+                case HatchKind.Precast: pattern = "ANSI31"; scaleK = 0.5; break;     // кладка, ГОСТ 2.306
+                case HatchKind.Monolith: pattern = "AR-CONC"; scaleK = 0.02; break; // бетон
+                case HatchKind.SandGravel: pattern = "AR-SAND"; scaleK = 0.02; break;     // песчаная подушка (мелкие точки)
+                case HatchKind.Gravel: pattern = "GRAVEL"; scaleK = 0.12; break;// щебень
+                case HatchKind.Stone: pattern = "GRAVEL"; scaleK = 0.3; break;     // галька (крупнее)
+                case HatchKind.Fill: pattern = "ANSI37"; scaleK = 0.6; break;      // уплотнённый грунт
                 case HatchKind.Solid: pattern = "SOLID"; scaleK = 1.0; break;       // сплошная заливка
                 // Unknown kinds fall back to a fine sand pattern.
                 default: pattern = "AR-SAND"; scaleK = 0.08; break;
@@ -256,7 +256,7 @@ namespace Culvert.Acad.Drawing
             var lt = (LinetypeTable)_tr.GetObject(_db.LinetypeTableId, OpenMode.ForRead);
             // An existing linetype is reused as is, and its dashes are not checked.
             if (lt.Has(name)) return lt[name];
-            lt.UpgradeOpen();
+            if (!lt.IsWriteEnabled) lt.UpgradeOpen();
             var rec = new LinetypeTableRecord { Name = name, AsciiDescription = ascii, NumDashes = dashes.Length };
             double len = 0;
             for (int i = 0; i < dashes.Length; i++) { rec.SetDashLengthAt(i, dashes[i]); len += Math.Abs(dashes[i]); }

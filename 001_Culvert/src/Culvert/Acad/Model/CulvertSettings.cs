@@ -1,7 +1,7 @@
 using System;
 using System.Xml.Serialization;
 
-using Obbeto.Civil.Infrastructure;
+using Kartogram.Civil.Infrastructure;
 
 using Culvert.Core;
 
@@ -42,7 +42,7 @@ namespace Culvert.Acad.Model {
             }
         }
 
-        private FoundationType _foundation = FoundationType.Monolithic;
+        private FoundationType _foundation = FoundationType.Type3;
         public FoundationType Foundation { get { return _foundation; } set { Set(ref _foundation, value); } }
 
         private bool _inletWings = true;

@@ -108,13 +108,13 @@ namespace Culvert.Acad.Services {
         }
 
         // Стереть чертёж; определение в словаре удаляется только по явной просьбе.
-        public static void Delete(Document doc, CulvertSettings s, bool removeDefinition) {
+        public static void Delete(Document doc, CulvertSettings s, bool removeParametersBlock) {
             EnsureLicense();
             Database db = doc.Database;
             using (doc.LockDocument())
             using (Transaction tr = db.TransactionManager.StartTransaction()) {
                 Erase(db, tr, s.Id);
-                if (removeDefinition) {
+                if (removeParametersBlock) {
                     CulvertStore.Delete(db, tr, s.Id);
                 } else {
                     s.HasDrawing = false;

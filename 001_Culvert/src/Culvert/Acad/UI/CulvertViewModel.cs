@@ -85,8 +85,8 @@ namespace Culvert.Acad.UI
 
         public IReadOnlyList<Option<SubsoilType>> Subsoils { get; } = new[]
         {
-            new Option<SubsoilType> { Value = SubsoilType.SandGravel, Name = "Пески, галечник, гравий — 1/80·H" },
-            new Option<SubsoilType> { Value = SubsoilType.ClayLoam, Name = "Глины, суглинки, супеси — 1/50·H" },
+            new Option<SubsoilType> { Value = SubsoilType.Sand, Name = "Пески, галечник, гравий — 1/80·H" },
+            new Option<SubsoilType> { Value = SubsoilType.Clay, Name = "Глины, суглинки, супеси — 1/50·H" },
             new Option<SubsoilType> { Value = SubsoilType.Rock, Name = "Скала — не назначается" },
         };
 
@@ -213,9 +213,9 @@ namespace Culvert.Acad.UI
                 return;
             var names = new Dictionary<FoundationType, string>
             {
-                [FoundationType.None] = "Без фундамента (гравийно-песчаная подушка)",
-                [FoundationType.Wedges] = "Тип 1 — лекальные блоки",
-                [FoundationType.Monolith] = "Тип 3 — монолитный бетон",
+                [FoundationType.Cushion] = "Без фундамента (гравийно-песчаная подушка)",
+                [FoundationType.Type1] = "Тип 1 — лекальные блоки",
+                [FoundationType.Type3] = "Тип 3 — монолитный бетон",
             };
             // allowed[0] below requires at least one foundation for every diameter.
             var allowed = Catalog.FoundationsFor(_current.Diameter).ToList();

@@ -11,3 +11,16 @@ namespace PrilaRel.Shared.Licensing {
         public const int TrialDays = 3;
     }
 }
+
+namespace PrilaRel.Shared.Licensing {
+    /// <summary>
+    /// Запрос активации или пробного периода; Key пуст для пробного периода.
+    /// </summary>
+    [System.Runtime.Serialization.DataContract]
+    internal sealed class LicenseRequest {
+        [System.Runtime.Serialization.DataMember] public string Product { get; set; }
+        [System.Runtime.Serialization.DataMember] public string Version { get; set; }
+        [System.Runtime.Serialization.DataMember] public string Key { get; set; }
+        [System.Runtime.Serialization.DataMember] public string Machine { get; set; }
+    }
+}
