@@ -70,7 +70,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId Value { get; }
     }
 
-    public abstract class DBObject : IDisposable
+    public abstract class DBObject
     {
         // XData by application name, each group starting with its 1001 value.
         private readonly Dictionary<string, List<TypedValue>> _xdata = new Dictionary<string, List<TypedValue>>(StringComparer.OrdinalIgnoreCase);
@@ -125,8 +125,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             if (!IsWriteEnabled) throw new AcException(ErrorStatus.NotOpenForWrite);
         }
-
-        public void Dispose() { }
     }
 
     public sealed class Xrecord : DBObject
@@ -205,7 +203,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string AsciiDescription { get; set; }
         public int NumDashes { get => _dashes.Length; set => Array.Resize(ref _dashes, value); }
         public void SetDashLengthAt(int index, double value) => _dashes[index] = value;
-        public double DashLengthAt(int index) => _dashes[index];
         public double PatternLength { get; set; }
     }
 

@@ -26,7 +26,6 @@ namespace Autodesk.AutoCAD.Windows
         public Size Size { get; set; }
         public DockSides DockEnabled { get; set; }
         public bool Visible { get; set; }
-        public int Count => _palettes.Count;
 
         public void AddVisual(string name, System.Windows.UIElement control) => _palettes.Add((name, control));
     }

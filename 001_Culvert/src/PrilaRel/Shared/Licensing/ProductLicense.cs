@@ -56,12 +56,11 @@ namespace PrilaRel.Shared.Licensing {
         }
 
         /// <summary>
-        /// Stores a response the server accepted and reads the licence again.
+        /// Stores a response the server accepted; Refresh reads it.
         /// </summary>
         public void Store(LicenseResponse response) {
             Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
             File.WriteAllText(FilePath, LicenseJson.Write(response));
-            Refresh();
         }
 
         public string StateText {
