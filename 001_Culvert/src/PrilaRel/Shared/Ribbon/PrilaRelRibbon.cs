@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
-using System.Windows.Input;
 using System.Windows.Media;
 using Autodesk.Windows;
+using Kartogram.Civil.Infrastructure;
 using App = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace PrilaRel.Shared.Ribbon
@@ -58,6 +58,7 @@ namespace PrilaRel.Shared.Ribbon
             {
                 if (panel.Source.Items.Any(i => i.Id == b.Id))
                     continue;
+                string command = b.Command + " ";
                 panel.Source.Items.Add(new RibbonButton
                 {
                     Id = b.Id,
@@ -68,24 +69,11 @@ namespace PrilaRel.Shared.Ribbon
                     LargeImage = b.Image32,
                     Size = b.Large ? RibbonItemSize.Large : RibbonItemSize.Standard,
                     ToolTip = new RibbonToolTip { Title = b.ToolTipTitle, Content = b.ToolTip, ExpandedContent = b.ToolTipExpanded },
-                    CommandHandler = new RunCommand(b.Command),
+                    // Run in the active drawing as if typed on the command line.
+                    CommandHandler = new RelayCommand(() =>
+                        App.DocumentManager.MdiActiveDocument?.SendStringToExecute(command, true, false, true)),
                 });
             }
-        }
-
-        /// <summary>Запуск команды в активном чертеже, как если бы её ввели в командной строке.</summary>
-        private sealed class RunCommand : ICommand
-        {
-            private readonly string _command;
-
-            public RunCommand(string command) { _command = command; }
-
-            public event EventHandler CanExecuteChanged { add { } remove { } }
-
-            public bool CanExecute(object parameter) => true;
-
-            public void Execute(object parameter) =>
-                App.DocumentManager.MdiActiveDocument?.SendStringToExecute(_command + " ", true, false, true);
         }
     }
 }
