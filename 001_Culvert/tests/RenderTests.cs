@@ -60,6 +60,12 @@ namespace Culvert.Acad.Tests
                 Assert.Equal(textStyle, title.TextStyleId);
                 Assert.Equal(500, title.Height);   // 5 mm on paper at 1:100
                 Assert.Equal(1000, title.Position.X, 6);
+
+                var dashed = drawn.Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Entity>()
+                    .Where(e => e is Polyline && (e.LayerId == layers[Layers.Hidden] || e.LayerId == layers[Layers.Axis])
+                        || e is Circle && e.LayerId == layers[Layers.Hidden]).ToList();
+                Assert.NotEmpty(dashed);
+                Assert.All(dashed, e => Assert.Equal(100, e.LinetypeScale));   // the sheet scale survives SetDatabaseDefaults
             }
         }
 

@@ -74,6 +74,8 @@ namespace Culvert.Acad.Drawing
                         var pl = new Polyline(l.Pts.Count);
                         for (int i = 0; i < l.Pts.Count; i++) pl.AddVertexAt(i, Pt2(l.Pts[i]), 0, 0, 0);
                         pl.Closed = l.Closed;
+                        // The linetype scale is set after Add, because SetDatabaseDefaults resets it.
+                        Add(pl, l.Layer);
                         if (l.Layer == "ТР_Невидимые"
                             || l.Layer == "ТР_Оси")
                         {
@@ -84,13 +86,12 @@ namespace Culvert.Acad.Drawing
                             // 100000.
                             pl.LinetypeScale = LtScale;
                         }
-                        Add(pl, l.Layer);
                         break;
                     case PCircle c:
                         var ci = new Circle(Pt(c.C), Vector3d.ZAxis, c.R * _unit);
                         // Невидимый контур окружности — с тем же масштабом типа линии.
-                        if (c.Layer == "ТР_Невидимые") ci.LinetypeScale = LtScale;
                         Add(ci, c.Layer);
+                        if (c.Layer == "ТР_Невидимые") ci.LinetypeScale = LtScale;
                         break;
                     case PText t:
                         AddText(t);
@@ -299,7 +300,7 @@ namespace Culvert.Acad.Drawing
             // current scale and unit.
             var f = _scale * _unit; // все размеры — в единицах базы, коэффициент на единицу базы
             // Paper sizes below are multiplied by Dimscale. Dimlfac divides by _unit, so measured
-            // lengths read in metres.
+            // lengths read in millimetres.
             rec.Dimscale = f; rec.Dimlfac = 1.0 / _unit;
             rec.Dimtxt = 2.5; rec.Dimtxsty = _textStyle;
             // A non-zero Dimtsz draws oblique ticks instead of arrowheads.

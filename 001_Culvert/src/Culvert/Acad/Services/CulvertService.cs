@@ -97,7 +97,8 @@ namespace Culvert.Acad.Services {
                 if (CulvertStore.GetTag(o) != id) {
                     continue; // хэндл переиспользован чужим объектом — не трогаем
                 }
-                o.UpgradeOpen();
+                // Reopened through the transaction: UpgradeOpen would fail on a locked layer.
+                o = tr.GetObject(oid, OpenMode.ForWrite, false, true);
                 o.Erase(true);
                 ++n;
             }

@@ -345,6 +345,7 @@ namespace Culvert.Acad.UI
             {
                 foreach (var s in CulvertStore.LoadAll(doc.Database))
                     Culverts.Add(s);
+                SetStatus("Готово");
             }
             catch (Exception ex)
             {
@@ -355,7 +356,6 @@ namespace Culvert.Acad.UI
             Current = Culverts.FirstOrDefault(c => c.Id == keep) ?? Culverts.FirstOrDefault() ?? CreateDefault();
             if (!Culverts.Contains(Current))
                 Culverts.Add(Current);
-            SetStatus("Готово");
         }
 
         private CulvertSettings CreateDefault()
