@@ -187,6 +187,8 @@ namespace Culvert.Core
                     double bab = hap * ab.ap;
                     Vkr += bab * ab.th;
                     Vpod += bab * inp.ApronBedding;
+                    // Without a head there is no portal slope to strengthen.
+                    if (head == null) continue;
                     double pw = head.PortalWidth(n) / 1000;
                     double hw = pw + 2.0;
                     if (d.OpenHead(ab.L))

@@ -43,6 +43,15 @@ namespace Culvert.Core.Tests
             Assert.True(works.ContainsKey("Устройство рисбермы|Камень"));
         }
 
+        [Fact]
+        public void Quantities_DesignWithoutHead_StillStrengthensTheChannel()
+        {
+            var d = Designer.Design(new CulvertInput());
+            d.Head = null;
+            Quantities.Fill(d);
+            Assert.Contains(d.Works, w => w.Name == "Укрепление русла и откосов насыпи" && w.Quantity > 0);
+        }
+
         [Theory]
         [InlineData("Diameter", "Отверстие должно быть")]
         [InlineData("Barrels", "Число очков")]

@@ -34,8 +34,8 @@ namespace Culvert.Core.Drawing
         public const string View = "ТР_Вид";
         public const string Slope = "ТР_Откос";
 
-        /// <summary>Слои DXF: имя, цвет индекса ACI, линия, печатать.</summary>
-        public static readonly (string Name, short Color, string Line, bool Plot)[] All =
+        /// <summary>Слои DXF: имя, цвет индекса ACI, линия, толстая линия.</summary>
+        public static readonly (string Name, short Color, string Line, bool Bold)[] All =
         {
             (Structure, 7, null, true),
             (Hidden, 8, "DASHED", false),
