@@ -54,14 +54,15 @@ namespace Culvert.Acad.Tests
                 foreach (var h in r.Handles)
                     Assert.Equal(s.Id, CulvertStore.GetTag(tr.GetObject(CulvertStore.Resolve(db, h), OpenMode.ForRead)));
 
-                var texts = drawn.Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<DBText>().ToList();
+                var objects = drawn.Select(id => tr.GetObject(id, OpenMode.ForRead)).ToList();
+                var texts = objects.OfType<DBText>().ToList();
                 Assert.Equal(sheet.Items.OfType<PText>().Count(), texts.Count);
                 var title = texts.Single(t => t.TextString == "1-1");
                 Assert.Equal(textStyle, title.TextStyleId);
                 Assert.Equal(500, title.Height);   // 5 mm on paper at 1:100
                 Assert.Equal(1000, title.Position.X, 6);
 
-                var dashed = drawn.Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<Entity>()
+                var dashed = objects.OfType<Entity>()
                     .Where(e => e is Polyline && (e.LayerId == layers[Layers.Hidden] || e.LayerId == layers[Layers.Axis])
                         || e is Circle && e.LayerId == layers[Layers.Hidden]).ToList();
                 Assert.NotEmpty(dashed);
