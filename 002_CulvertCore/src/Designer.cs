@@ -85,7 +85,7 @@ namespace Culvert.Core {
             var head = d.Head;
             bool cone = head != null && !head.PortalOnly;
             bool sections = d.Middle.Foundation != default(FoundationType);
-            double portalZone = cone ? 350 : 300;
+            double portalZone = cone ? HeadSpec.PortalZone : 300;
 
             // Height of the embankment foot above the invert, m.
             double FootRise(bool inlet) => d.OpenHead(inlet) ? d.OpenFillHeight / 1000.0 : head.PortalTop / 1000.0 + BermRise;
@@ -146,8 +146,8 @@ namespace Culvert.Core {
             if (cone) {
                 d.Segments.Add(new Segment { Kind = SegmentKind.Portal, X0 = x, X1 = x + 350, Inlet = true });
                 x += 360;
-                d.Segments.Add(new Segment { Kind = SegmentKind.Cone, X0 = x, X1 = x + 1320, Inlet = true });
-                x += 1320;
+                d.Segments.Add(new Segment { Kind = SegmentKind.Cone, X0 = x, X1 = x + ConeSpec.Length, Inlet = true });
+                x += ConeSpec.Length;
             } else if (head != null) {
                 d.Segments.Add(new Segment { Kind = SegmentKind.Portal, X0 = x, X1 = x + 300, Inlet = true });
                 x += SmallPortalInset;
@@ -171,7 +171,7 @@ namespace Culvert.Core {
 
             if (cone) {
                 x += joint;
-                d.Segments.Add(new Segment { Kind = SegmentKind.Cone, X0 = x, X1 = x + 1320 });
+                d.Segments.Add(new Segment { Kind = SegmentKind.Cone, X0 = x, X1 = x + ConeSpec.Length });
                 // 1330 is the 1320 mm cone plus a 10 mm joint before the outlet portal.
                 x += 1330;
                 d.Segments.Add(new Segment { Kind = SegmentKind.Portal, X0 = x, X1 = x + 350 });
@@ -182,7 +182,7 @@ namespace Culvert.Core {
         }
 
         // Start, end and length of each link in a section, centred within the section.
-        public static IEnumerable<(double, double, int)> LinkPositions(Segment sec) {
+        public static IEnumerable<(double X0, double X1, int Length)> LinkPositions(Segment sec) {
             double total = sec.LinkLengths.Sum() + (sec.LinkLengths.Count - 1) * LinkJoint;
             // Links are centred in their section. For example, a single 2000 link in a 2010
             // section starts 5 mm in. Two 1000 links with a 10 mm joint fill it exactly. The
@@ -233,15 +233,15 @@ namespace Culvert.Core {
                 if (text.Substring(last, i.Index - last).Any(c => !char.IsWhiteSpace(c) && c != '+' && c != ';'))
                     throw new ArgumentException("Компоновка звеньев: непонятная запись «" + text.Substring(last, i.Index - last).Trim() + "». Пример: 2,0×4 + 1,5 + 1,0");
                 last = i.Index + i.Length;
-                double ax = double.Parse(i.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture); // accept a comma
+                double value = double.Parse(i.Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture); // accept a comma
                 // A value up to 10 is read as metres, up to 400 as centimetres, and otherwise as
                 // millimetres. "1,5", "150" and "1500" all give 1500.
-                int diameter = (int)Math.Round(ax <= 10 ? ax * 1000 : ax <= 400 ? ax * 10 : ax); // meters, centimeters or millimeters
+                int length = (int)Math.Round(value <= 10 ? value * 1000 : value <= 400 ? value * 10 : value); // meters, centimeters or millimeters
                 int n = i.Groups[2].Success ? int.Parse(i.Groups[2].Value, CultureInfo.InvariantCulture) : 1;
                 if (n < 1 || n > 200)
                     throw new ArgumentException("Компоновка звеньев: неверное число звеньев «" + i.Value + "».");
                 for (int k = 0; k < n; k++)
-                    result.Add(diameter);
+                    result.Add(length);
             }
             if (text.Substring(last).Any(c => !char.IsWhiteSpace(c) && c != '+' && c != ';')) throw new ArgumentException("Компоновка звеньев: непонятная запись «" + text.Substring(last).Trim() + "». Пример: 2,0×4 + 1,5 + 1,0");
             // Input made of separators alone counts as empty.
@@ -302,9 +302,9 @@ namespace Culvert.Core {
         // Length of the pipe body between the heads (links with joints, or foundation sections with joints).
         public static double MiddleLength(IReadOnlyList<int> links, bool sections, bool cone) {
             if (!sections)
-                return links.Sum() + (links.Count - 1) * 10 + (cone ? 20 : 0);
+                return links.Sum() + (links.Count - 1) * Designer.LinkJoint + (cone ? 20 : 0);
             var groups = Group(links) ?? throw new ArgumentException(GroupError(links));
-            return groups.Sum(g => SectionLength(g.Sum())) + (groups.Count - 1) * 30 + (cone ? 60 : 0);
+            return groups.Sum(g => SectionLength(g.Sum())) + (groups.Count - 1) * Designer.SectionJoint + (cone ? 60 : 0);
         }
 
         public static string GroupError(IReadOnlyList<int> links) {
@@ -330,8 +330,8 @@ namespace Culvert.Core {
             error += half % 2 == 1 ? string.Format(" Звенья 1,5 м ставятся парами (1,5 + 1,5 = 3,0 м), а их {0}.", half)
                     : half > 0 ? " Звенья 1,5 м ставятся парами подряд (1,5 + 1,5 = 3,0 м)."
                         : " Секции: 2,0; 1,0 + 1,0; 2,0 + 1,0; 1,0×3.";
-            var prop = Suggest(links);
-            if (prop != null) error += " Например: " + prop + ".";
+            var suggestion = Suggest(links);
+            if (suggestion != null) error += " Например: " + suggestion + ".";
             return error;
         }
 
@@ -340,18 +340,18 @@ namespace Culvert.Core {
             var list = links.ToList();
             // Only the last 1.5 m link is varied. If no variant can be grouped, the result is
             // null.
-            int some = list.LastIndexOf(1500);
+            int at = list.LastIndexOf(1500);
             var copies = new List<List<int>>();
-            if (some >= 0) {
-                var mainBlock = list.ToList();
-                mainBlock[some] = 2000;
-                copies.Add(mainBlock); // replace the 1.5 with 2.0
-                var sparePart1 = list.ToList();
-                sparePart1.RemoveAt(some);
-                copies.Add(sparePart1); // drop the 1.5
-                var newPart2 = list.ToList();
-                newPart2.Insert(some, 1500);
-                copies.Add(newPart2); // add a second 1.5 to make a pair
+            if (at >= 0) {
+                var replaced = list.ToList();
+                replaced[at] = 2000;
+                copies.Add(replaced); // replace the 1.5 with 2.0
+                var dropped = list.ToList();
+                dropped.RemoveAt(at);
+                copies.Add(dropped); // drop the 1.5
+                var paired = list.ToList();
+                paired.Insert(at, 1500);
+                copies.Add(paired); // add a second 1.5 to make a pair
             }
             var ways = copies.Where(x => x.Count > 0 && Group(x) != null).Select(Format)
                 .Distinct().ToList();
@@ -374,7 +374,7 @@ namespace Culvert.Core {
             } else
                 sets.AddRange(link.Lengths.Select(l => new[] { l }));
 
-            List<int[]> best1 = null;
+            List<int[]> bestSet = null;
             int bestLength = int.MaxValue;
             // Per kind, the count runs up to need over the smallest set, plus 3. The search covers
             // (maxCount + 1) to the power of the number of kinds.
@@ -391,19 +391,19 @@ namespace Culvert.Core {
                     continue; // must cover the whole need
                 int total = lengths.Sum();
                 // The smallest total wins. On an equal total, Better decides on the flattened
-                // lengths. best1 is already set whenever bestLength is finite.
+                // lengths. bestSet is already set whenever bestLength is finite.
                 if (total >= bestLength) {
-                    if (total != bestLength || !Better(lengths.ToArray(), best1.SelectMany(x => x).ToArray()))
+                    if (total != bestLength || !Better(lengths.ToArray(), bestSet.SelectMany(x => x).ToArray()))
                         continue;
                 }
                 bestLength = total;
-                best1 = set;
+                bestSet = set;
             }
-            return Arrange(best1).SelectMany(b => b).ToList();
+            return Arrange(bestSet).SelectMany(b => b).ToList();
         }
         static double MiddleLengthOf(List<int[]> set, bool sections, bool cone) =>
-            !sections ? set.Sum(b => b[0]) + (set.Count - 1) * 10 + (cone ? 20 : 0)
-                : set.Sum(b => SectionLength(b.Sum())) + (set.Count - 1) * 30 + (cone ? 60 : 0);
+            !sections ? set.Sum(b => b[0]) + (set.Count - 1) * Designer.LinkJoint + (cone ? 20 : 0)
+                : set.Sum(b => SectionLength(b.Sum())) + (set.Count - 1) * Designer.SectionJoint + (cone ? 60 : 0);
         static bool Better(int[] a, int[] b) {
             if (a.Length != b.Length)
                 return a.Length < b.Length;

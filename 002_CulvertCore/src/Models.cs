@@ -62,7 +62,7 @@ namespace Culvert.Core
         /// </summary>
         public double Length => X1 - X0;
         public int Links => LinkLengths.Count;
-        public List<Int32> LinkLengths = new List<Int32>();
+        public List<int> LinkLengths = new List<int>();
         public string Lekal;
         public bool Inlet;
     }
@@ -114,7 +114,7 @@ namespace Culvert.Core
         /// </summary>
         public int LinkCount => Segments.Where(s => s.Kind == SegmentKind.Section).Sum(s => s.Links) * Input.Barrels;
         /// <summary>Фактические длины звеньев одного отверстия, начиная с длинных.</summary>
-        public List<Int32> LinkLayout = new List<Int32>();
+        public List<int> LinkLayout = new List<int>();
         public bool LinkLayoutManual;
         /// <summary>
         /// One mark per distinct length, longest first. A layout of 2000, 2000, 1000 with ЗК3 gives
@@ -149,8 +149,7 @@ namespace Culvert.Core
                 // 350.1 mm.
                 var gap = Math.Max(0.0, Head.PortalWidth(Input.Barrels) / 2.0 - Head.Cone.OuterBig / 2.0
                           - (Input.Barrels - 1) * Middle.Spacing / 2.0);
-                // The same 350 mm as HeadSpec.PortalZone.
-                var zone = 350.0;
+                double zone = HeadSpec.PortalZone;
                 return Math.Sqrt(gap * gap + zone * zone);
             }
         }
