@@ -13,7 +13,9 @@ namespace Culvert.Core
             // Both lists are cleared first so that repeated calls do not accumulate.
             d.Spec.Clear();
             d.Works.Clear();
-            var inp = d.Input;var head = d.Head;var mid = d.Middle;
+            var inp = d.Input;
+            var head = d.Head;
+            var mid = d.Middle;
             int n = inp.Barrels;
             bool withPortal = head != null && !head.PortalOnly;
 
@@ -47,11 +49,11 @@ namespace Culvert.Core
                 add(head.Cone.Mark, LinkName, 2 * n, head.Cone.Mass, head.Cone.Concrete);
             }
             // Links are grouped by length, longest first, one row per length, and each is counted
-            // once per barrel. Item2 is passed as mass and Item1 as concrete.
+            // once per barrel.
             foreach (var g in links.SelectMany(s => s.LinkLengths).GroupBy(l => l).OrderByDescending(g => g.Key))
             {
                 var sz = d.Link.Sizes[g.Key];
-                add(d.Link.MarkFor(g.Key), LinkName, g.Count() * n, sz.Item2, sz.Item1);
+                add(d.Link.MarkFor(g.Key), LinkName, g.Count() * n, sz.Mass, sz.Concrete);
             }
             if (head != null)
             {
@@ -61,8 +63,8 @@ namespace Culvert.Core
                 else addBlock(head.Portal, 2 * n);
                 // Counts the ends (0 to 2) that have wings. Each wing mark gets two blocks per
                 // such end.
-                int wingOutlets = (d.Wings(true) ? 1 : 0) + (d.Wings(false) ? 1 : 0);
-                foreach (var w in head.Wings) addBlock(w, 2 * wingOutlets);
+                int wingEnds = (d.Wings(true) ? 1 : 0) + (d.Wings(false) ? 1 : 0);
+                foreach (var w in head.Wings) addBlock(w, 2 * wingEnds);
                 if (withPortal && mid.Foundation == FoundationType.Type1) addBlock(head.ConeLekal, 2 * n);
             }
             if (mid.Foundation == FoundationType.Type1)
@@ -73,7 +75,7 @@ namespace Culvert.Core
 
             // This sums every spec row added above, so portal, wing and lekal blocks count as
             // precast concrete as well as the links. Every add call must come before this line.
-            double barrelsConc = d.Spec.Sum(s => s.Count * s.Concrete);
+            double precastConc = d.Spec.Sum(s => s.Count * s.Concrete);
 
             // ---- расчёт объёмов работ ----
             double rPipe = d.Link.Outer / 2000;
@@ -85,7 +87,7 @@ namespace Culvert.Core
             double fullPipeL = pipeL + portalL;
             double foundW = mid.Width(n) / 1000, foundH = mid.Depth / 1000;
 
-            double VkOut = 0, qGrav = 0, qSand = 0, qMono = 0, qFill = 0, qAdd = 0;
+            double Vkot = 0, qGrav = 0, qSand = 0, qMono = 0, qFill = 0, qAdd = 0;
 
             switch (mid.Foundation)
             {
@@ -96,7 +98,7 @@ namespace Culvert.Core
                         double cushionArea = (foundW + kh) * kh
                             - n * SegmentArea(rPipe, kb);
                         qSand += cushionArea * (pipeL + portalL);
-                        VkOut += (foundW + 0.4 + foundH) * foundH * (pipeL + portalL);
+                        Vkot += (foundW + 0.4 + foundH) * foundH * (pipeL + portalL);
                         if (n == 2)
                             qSand += GapArea(rPipe, mid.Spacing / 1000, -rPipe + kb, 0) * fullPipeL;
                     }
@@ -104,7 +106,7 @@ namespace Culvert.Core
                 case FoundationType.Type1:
                     {
                         qGrav += foundW * 0.1 * pipeL;
-                        VkOut += (foundW + 0.4) * (foundH + 0.1) * pipeL;
+                        Vkot += (foundW + 0.4) * (foundH + 0.1) * pipeL;
                         qAdd += 0.02 * rPipe * 1.5 * pipeL * n;
                         if (n == 2) qFill += GapArea(rPipe, mid.Spacing / 1000, -rPipe * 0.7, rPipe - 0.03) * fullPipeL;
                     }
@@ -118,7 +120,7 @@ namespace Culvert.Core
                         qMono += area * pipeL;
                         if (withPortal) qMono += n * 2 * 1.33 * (head.Cone.OuterBig / 1000 + 0.1) * (mH - 0.1) * 0.75;
                         qGrav += foundW * 0.1 * pipeL;
-                        VkOut += (foundW + 0.4) * (foundH + 0.1) * pipeL;
+                        Vkot += (foundW + 0.4) * (foundH + 0.1) * pipeL;
                         qAdd += 0.02 * rPipe * 1.5 * pipeL * n;
                         if (n == 2) qFill += GapArea(rPipe, mid.Spacing / 1000, -rPipe + sk, rPipe - 0.03) * fullPipeL;
                     }
@@ -126,7 +128,7 @@ namespace Culvert.Core
             }
 
             // порталы и общий котлован
-            double Vkl = 0, hOut = 0;
+            double trayArea = 0, headArea = 0;
             if (head != null)
             {
                 double below = head.Below / 1000;
@@ -142,66 +144,66 @@ namespace Culvert.Core
                 {
                     double spread = d.HeadSpread(left) / 1000 + 0.4;
                     double hc = (drop + 0.75 * below / 2) * (below + 0.1);
-                    VkOut += hc * spread;
+                    Vkot += hc * spread;
                     qGrav += drop * 0.1 * spread;
                     // At each end the sand-gravel volume is reduced by 0.6 of the portal concrete
                     // and never goes below zero.
                     qSand += System.Math.Max(0, hc * spread - pconc * 0.6);
-                    hOut += pw * (head.PortalTop / 1000 + below) * 1.2;
+                    headArea += pw * (head.PortalTop / 1000 + below) * 1.2;
                     if (d.Wings(left))
                     {
                         double L = head.WingRun / 1000;
-                        double opar = (d.HeadClear + d.HeadSpread(left)) / 2000 * L;
-                        Vkl += opar;
-                        qSand += opar * 0.3;
-                        VkOut += opar * 0.5 + 2 * L * 0.5 * below * 0.6;
-                        hOut += 2 * head.WingLength / 1000 * (head.WingTop / 1000 / 2 + below);
+                        double trayEnd = (d.HeadClear + d.HeadSpread(left)) / 2000 * L;
+                        trayArea += trayEnd;
+                        qSand += trayEnd * 0.3;
+                        Vkot += trayEnd * 0.5 + 2 * L * 0.5 * below * 0.6;
+                        headArea += 2 * head.WingLength / 1000 * (head.WingTop / 1000 / 2 + below);
                     }
                 }
             }
 
-            double hMouth = Vkl * 0.2;
+            double qTray = trayArea * 0.2;
             // Joints per barrel are the links in one barrel plus one with portals, or minus one
             // without. For example, LinkCount 12 with n 2 and portals gives 7.
-            int sections = links.Count == 0 ? 0 : d.LinkCount / n + (withPortal ? 1 : -1);
-            qAdd += sections * n * System.Math.PI * (d.Link.Outer - d.Link.Wall) / 1000 * 0.03 * 0.02;
+            int joints = links.Count == 0 ? 0 : d.LinkCount / n + (withPortal ? 1 : -1);
+            qAdd += joints * n * System.Math.PI * (d.Link.Outer - d.Link.Wall) / 1000 * 0.03 * 0.02;
 
             // This is the share of the pipe circumference that is coated. It is half for two
             // barrels on a non-cushion foundation, three quarters otherwise.
             double k = n == 2 && mid.Foundation != FoundationType.Cushion ? 0.5 : 0.75;
-            double S = 2 * System.Math.PI * rPipe * fullPipeL * n * k + hOut;
+            double S = 2 * System.Math.PI * rPipe * fullPipeL * n * k + headArea;
             if (mid.Foundation != FoundationType.Cushion) S += 0.6 * pipeL;
-            double Sstyk = sections * n * System.Math.PI * 2 * rPipe * 0.7 * 0.25;
+            double Sstyk = joints * n * System.Math.PI * 2 * rPipe * 0.7 * 0.25;
 
             // укрепление
             double Vkr = 0, Vpod = 0, Vris = 0, upStan = 0, seamF = 0;
             if (inp.Strengthening)
             {
-                double hap = 0;
-                // After this loop hap keeps the outlet value from the second tuple, so the riprap
-                // below is sized to the outlet width.
-                foreach (var ab in new[] { (L: true, ap: inp.InletApron, slope: inp.LeftSlope, th: inp.ApronThickness),
-                                       (L: false, ap: inp.OutletApron, slope: inp.RightSlope, th: inp.OutletApronThickness) })
+                double apronWidth = 0;
+                // After this loop apronWidth keeps the outlet value from the second tuple, so the
+                // riprap below is sized to the outlet width.
+                foreach (var end in new[] { (inlet: true, apron: inp.InletApron, slope: inp.LeftSlope, thickness: inp.ApronThickness),
+                                       (inlet: false, apron: inp.OutletApron, slope: inp.RightSlope, thickness: inp.OutletApronThickness) })
                 {
-                    hap = (head != null ? d.HeadSpread(ab.L) / 1000 : foundW + 1.0) + 2.0;
-                    double bab = hap * ab.ap;
-                    Vkr += bab * ab.th;
-                    Vpod += bab * inp.ApronBedding;
+                    apronWidth = (head != null ? d.HeadSpread(end.inlet) / 1000 : foundW + 1.0) + 2.0;
+                    double apronArea = apronWidth * end.apron;
+                    Vkr += apronArea * end.thickness;
+                    Vpod += apronArea * inp.ApronBedding;
                     // Without a head there is no portal slope to strengthen.
                     if (head == null) continue;
                     double pw = head.PortalWidth(n) / 1000;
                     double hw = pw + 2.0;
-                    if (d.OpenHead(ab.L))
+                    if (d.OpenHead(end.inlet))
                     {
                         double hs = head.PortalTop / 1000 - d.OpenFillHeight / 1000;
-                        double Br = System.Math.Max(0, hs) * ab.slope * d.Skew;
+                        double Br = System.Math.Max(0, hs) * end.slope * d.Skew;
                         Vkr += Br * hw * 0.1;
                         Vpod += Br * hw * inp.ApronBedding;
                     }
                     else
                     {
                         double hp2 = head.PortalTop / 1000 + 0.25;
-                        double Aps = (hw + hap) / 2 * hp2 * System.Math.Sqrt(1 + ab.slope * ab.slope)
+                        double Aps = (hw + apronWidth) / 2 * hp2 * System.Math.Sqrt(1 + end.slope * end.slope)
                             - pw * head.PortalTop / 1000 + hw * 1.05;
                         Vkr += Aps * 0.1;
                         Vpod += Aps * inp.ApronBedding;
@@ -209,35 +211,35 @@ namespace Culvert.Core
                 }
                 {
                     // √3.25 = √(1 + 1.5²), the slope length factor for a 1:1.5 face.
-                    double bap = inp.RiprapDepth * System.Math.Sqrt(3.25) * hap;
-                    Vkr += bap * inp.OutletApronThickness;
-                    Vpod += bap * inp.ApronBedding;
-                    Vris = (inp.RiprapLength + 1.5 * inp.RiprapStone) * inp.RiprapStone * hap;
-                    double betaRip = inp.RiprapLength + 1.5 * inp.RiprapDepth;
-                    VkOut += betaRip * inp.RiprapDepth * hap;
-                    foreach (bool leftOnly in new[] { true, false })
+                    double riprapSlope = inp.RiprapDepth * System.Math.Sqrt(3.25) * apronWidth;
+                    Vkr += riprapSlope * inp.OutletApronThickness;
+                    Vpod += riprapSlope * inp.ApronBedding;
+                    Vris = (inp.RiprapLength + 1.5 * inp.RiprapStone) * inp.RiprapStone * apronWidth;
+                    double riprapRun = inp.RiprapLength + 1.5 * inp.RiprapDepth;
+                    Vkot += riprapRun * inp.RiprapDepth * apronWidth;
+                    foreach (bool inlet in new[] { true, false })
                     {
-                        double pw = 2 * d.StrengtheningHalfWidth(leftOnly) / 1000;
-                        double bost = 0.4;
-                        upStan += bost * 0.5 * 1000 / 1000 * pw;
-                        qGrav += bost * 0.1 * 1000 / 1000 * pw;
-                        VkOut += bost * 0.6 * 1000 / 1000 * pw;
-                        seamF += pw * (leftOnly ? inp.ApronThickness : inp.OutletApronThickness);
+                        double pw = 2 * d.StrengtheningHalfWidth(inlet) / 1000;
+                        double stopWidth = Details.StopWidth / 1000.0;
+                        upStan += stopWidth * Details.StopDepth / 1000.0 * pw;
+                        qGrav += stopWidth * Details.StopBedding / 1000.0 * pw;
+                        Vkot += stopWidth * 0.6 * pw;
+                        seamF += pw * (inlet ? inp.ApronThickness : inp.OutletApronThickness);
                     }
                 }
             }
 
-            W("Рытьё котлована", "–", "м³", VkOut, 0);
+            W("Рытьё котлована", "–", "м³", Vkot, 0);
             W("Устройство подготовки", "Щебень или гравий", "м³", qGrav);
             W("Устройство подготовки", "Гравийно-песчаная смесь", "м³", qSand);
             W("Монолитный бетон фундамента", "Бетон B20", "м³", qMono);
-            W("Сборный железобетон", "Бетон B30", "м³", barrelsConc);
-            W("Бетон лотка", "Бетон B20", "м³", hMouth);
+            W("Сборный железобетон", "Бетон B30", "м³", precastConc);
+            W("Бетон лотка", "Бетон B20", "м³", qTray);
             W("Заполнение швов", "Ц. р. М200", "м³", qAdd);
             W("Заполнение пазух", "Бетон B20", "м³", qFill);
             // The rounded values are added, so the total equals the sum of the printed rows.
             W("Итого кладки", "–", "м³",
-                System.Math.Round(barrelsConc, 1) + System.Math.Round(hMouth, 1) + System.Math.Round(qAdd, 1)
+                System.Math.Round(precastConc, 1) + System.Math.Round(qTray, 1) + System.Math.Round(qAdd, 1)
                 + System.Math.Round(qMono, 1) + System.Math.Round(qFill, 1));
             W("Обмазочная гидроизоляция", "Мастика БМ-3", "м²", S, 0);
             W("Оклеечная гидроизоляция стыков", "Мастика, стеклоткань", "м²", Sstyk);
