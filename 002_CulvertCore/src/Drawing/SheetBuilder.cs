@@ -156,14 +156,14 @@ public static class SheetBuilder
             var hatchContour = new List<P>(fill);
             // With a head the hatch stops at the inner faces of both portals (headThk in from each
             // end); without one it spans from foot to foot.
-            double skewToIn = head is not null ? d.XOut - headThk : d.XFootR;
-            double skewToOut = head is not null ? d.XIn + headThk : d.XFootL;
-            var xs = new List<double> { skewToIn, skewToOut };
+            double hatchRight = head is not null ? d.XOut - headThk : d.XFootR;
+            double hatchLeft = head is not null ? d.XIn + headThk : d.XFootL;
+            var xs = new List<double> { hatchRight, hatchLeft };
             foreach (var g in cones) { xs.Add(g.X0); xs.Add(g.X1); }
             // Crown vertices are appended in descending x so the contour runs back from the right
             // foot to the left one and closes the fill outline. The tolerance keeps cone ends that
             // lie exactly on a bound.
-            foreach (double x in xs.Where(x => x >= skewToOut - 1e-6 && x <= skewToIn + 1e-6).Distinct().OrderByDescending(x => x))
+            foreach (double x in xs.Where(x => x >= hatchLeft - 1e-6 && x <= hatchRight + 1e-6).Distinct().OrderByDescending(x => x))
                 hatchContour.Add(Pt(x, Crown(x)));
             s.Hatch(HatchKind.Fill, hatchContour);
 
@@ -197,11 +197,11 @@ public static class SheetBuilder
                     // With a conical head, cones[0] must be the inlet cone and cones[1] the outlet
                     // cone. Fewer than two cone segments throws here, so Segments has to list them
                     // in that order.
-                    var links = cones[inlet ? 0 : 1];
-                    double xB = inlet ? links.X0 : links.X1, xS = inlet ? links.X1 : links.X0;
+                    var coneSeg = cones[inlet ? 0 : 1];
+                    double xB = inlet ? coneSeg.X0 : coneSeg.X1, xS = inlet ? coneSeg.X1 : coneSeg.X0;
                     ConeBand(xB, xS, head.Cone.DBig, D, wall, false);
                     ConeBand(xB, xS, -wall, -wall, wall, true);
-                    FoundationUnder(links.X0, links.X1, true);
+                    FoundationUnder(coneSeg.X0, coneSeg.X1, true);
                 }
                 double pwHalf = 300, xMono = cone ? 680 : 300, monoH = 250;
                 // For a plain link the wall stops at −wall so the link's bottom wall rests on it.
@@ -222,12 +222,12 @@ public static class SheetBuilder
                 // under = 1500, BaseDepth = 400 gives a height of 1200 and a run of 900, so the
                 // face ends 1000 + 900 mm from the portal face. Max(0, …) gives zero run when the
                 // pad sits above the base.
-                double zEnd = xr + dir * (padHalf + 0.75 * Math.Max(0, under + 100 - gnd));
+                double xFaceEnd = xr + dir * (padHalf + 0.75 * Math.Max(0, under + 100 - gnd));
                 var back = new List<P>
                     { Pt(xr + dir * xMono, -under), Pt(xr + dir * padHalf, -under), Pt(xr + dir * padHalf, -under - 100),
-                        new P(zEnd, Pt(xr, -gnd).Y), Pt(xr + dir * pwHalf, -gnd), Pt(xr + dir * pwHalf, -under + monoH), Pt(xr + dir * xMono, -under + monoH) };
+                        new P(xFaceEnd, Pt(xr, -gnd).Y), Pt(xr + dir * pwHalf, -gnd), Pt(xr + dir * pwHalf, -under + monoH), Pt(xr + dir * xMono, -under + monoH) };
                 s.Hatch(HatchKind.SandGravel, back);
-                SlopeText(Pt(xr + dir * padHalf, -under - 100), new P(zEnd, Pt(xr, -gnd).Y), "1:0,75");
+                SlopeText(Pt(xr + dir * padHalf, -under - 100), new P(xFaceEnd, Pt(xr, -gnd).Y), "1:0,75");
                 // размер подушки оголовка
                 s.Dim(Pt(xr, -under - 100), Pt(xr + dir * padHalf, -under - 100), Pt(xr, -under - 100 - Pm(5)), DimKind.Horizontal);
                 var openBerm = OpenBerm(inlet);
@@ -938,14 +938,14 @@ public static class SheetBuilder
                 var last = links[links.Count - 1];
                 // The first and last links are labelled above. Every other link type gets one
                 // label below; HashSet.Add returning false stops repeats.
-                var drawn = new HashSet<int> { first.Item3 };
-                Leader(Q(first.Item1 + 400, edge), new P(first.Item1 + 400 + Pm(6), yc + halfW + Pm(8)), d.Link.MarkFor(first.Item3));
+                var drawn = new HashSet<int> { first.Length };
+                Leader(Q(first.X0 + 400, edge), new P(first.X0 + 400 + Pm(6), yc + halfW + Pm(8)), d.Link.MarkFor(first.Length));
                 // The last link is labelled only when the pipe is longer than 60 mm of paper, so
                 // the two leaders do not collide.
-                if (last.Item2 - first.Item1 > Pm(60))
+                if (last.X1 - first.X0 > Pm(60))
                 {
-                    Leader(Q(last.Item2 - 400, edge), new P(last.Item2 - 400 - Pm(6), yc + halfW + Pm(8)), d.Link.MarkFor(last.Item3));
-                    drawn.Add(last.Item3);
+                    Leader(Q(last.X1 - 400, edge), new P(last.X1 - 400 - Pm(6), yc + halfW + Pm(8)), d.Link.MarkFor(last.Length));
+                    drawn.Add(last.Length);
                 }
                 foreach (var (x0, x1, n) in links)
                     if (drawn.Add(n))
@@ -961,10 +961,10 @@ public static class SheetBuilder
                     double front = inlet ? d.XIn : d.XOut;
                     if (cone)
                     {
-                        var links = d.Segments.First(g => g.Kind == SegmentKind.Cone && g.Inlet == inlet);
-                        Leader(Q((links.X0 + links.X1) / 2, edge), new P((inlet ? links.X0 : links.X1) - dir * Pm(4), yc + halfW + Pm(14)), head.Cone.Mark);
+                        var coneSeg = d.Segments.First(g => g.Kind == SegmentKind.Cone && g.Inlet == inlet);
+                        Leader(Q((coneSeg.X0 + coneSeg.X1) / 2, edge), new P((inlet ? coneSeg.X0 : coneSeg.X1) - dir * Pm(4), yc + halfW + Pm(14)), head.Cone.Mark);
                     }
-                    Leader(Q(front + dir * 150, HeadSpecExtensions.PortalWidth(head, nb) / 2), new P(front - dir * Pm(10), yc + halfW + Pm(20)),
+                    Leader(Q(front + dir * 150, head.PortalWidth(nb) / 2), new P(front - dir * Pm(10), yc + halfW + Pm(20)),
                         head.PortalOnly && nb == 2 ? "СТК3л, СТК3п" : head.Portal);
                 }
 
@@ -996,7 +996,7 @@ public static class SheetBuilder
         private List<P> PlanZone(bool inlet, double yc)
         {
             int dir = inlet ? 1 : -1, b = -dir;     // b — направление от оголовка в русло
-            double wHalf = HeadSpecExtensions.PortalWidth(head!, nb) / 2;
+            double wHalf = head!.PortalWidth(nb) / 2;
             double fh = wHalf + 1000, fh1 = wHalf + 1250;
             double hh = ZoneHalf(inlet);
             double front = inlet ? d.XIn : d.XOut;
@@ -1043,7 +1043,7 @@ public static class SheetBuilder
         {
             int dir = inlet ? 1 : -1;
             double front = inlet ? d.XIn : d.XOut;
-            double hw = HeadSpecExtensions.PortalWidth(head!, nb) / 2;
+            double hw = head!.PortalWidth(nb) / 2;
             // The same outlines serve as drawn contours and as extra boundaries of the apron hatch
             // in Plan, so both always agree.
             yield return new() { new(front, yc - hw), new(front + dir * 300, yc - hw), new(front + dir * 300, yc + hw), new(front, yc + hw) };
@@ -1293,7 +1293,7 @@ public static class SheetBuilder
         {
             if (head is null) return left;
             bool wings = Wg(inlet), openHead = d.OpenHead(inlet);
-            double cH = head.PortalTop, S = mid.Spacing, clear = HeadSpecExtensions.PortalWidth(head, nb) / 2;
+            double cH = head.PortalTop, S = mid.Spacing, clear = head.PortalWidth(nb) / 2;
             double pw = clear;                                                // половина ширины портала
             double topY = head.PortalTop, c = head.Below;
             double c2 = wings ? d.HeadClear / 2 : clear;
@@ -1451,10 +1451,10 @@ public static class SheetBuilder
             double y = yTop;
             y = Table(x, y, "Спецификация блоков на трубу", new[] { 28d, 34, 44, 12, 20 },
                 new[] { "Марка", "Обозначение", "Наименование", "Кол.", "Масса ед., т" },
-                d.Spec.Select(i => new[] { i.Mark, "1484.0-2-12", i.Name, i.Count.ToString(), Fmt(i.Mass, "0.0") }).ToList());
+                d.Spec.Select(i => new[] { i.Mark, Catalog.Document, i.Name, i.Count.ToString(), Fmt(i.Mass, "0.0") }).ToList());
             var precast = Quantities.PrecastByName(d);
-            var rows = precast.Select(p => new[] { p.Item1, Fmt(p.Item2, "0.00") }).ToList();
-            rows.Add(new[] { "Итого бетона", Fmt(precast.Sum(p => p.Item2), "0.00") });
+            var rows = precast.Select(p => new[] { p.Name, Fmt(p.V, "0.00") }).ToList();
+            rows.Add(new[] { "Итого бетона", Fmt(precast.Sum(p => p.V), "0.00") });
             y = Table(x, y - Pm(14), "Ведомость объёмов сборных элементов", new[] { 106d, 32 },
                 new[] { "Наименование", "Кол., м³" }, rows);
             return Table(x, y - Pm(14), "Ведомость объёмов строительных и монтажных работ", new[] { 70d, 38, 12, 18 },
@@ -1583,7 +1583,7 @@ public static class SheetBuilder
             double k = K;
             double m = inp.RightSlope, r = Math.Sqrt(1 + m * m);
             double tA = inp.OutletApronThickness * 1000, bed = inp.ApronBedding * 1000;
-            double tMon = 100, plate = 400, tPl = 500, tPad = 100, board = 30;
+            double tMon = Details.SlopeConcrete, plate = Details.StopWidth, tPl = Details.StopDepth, tPad = Details.StopBedding, board = Details.JointBoard;
             // The origin is shifted by the 1250 mm slope strip's horizontal and vertical extents
             // (scaled by k) so the strip lies right of `left` and below the title.
             double ox = left + 1250 * m / r * k + Pm(4), oy = yTop - Pm(16) - 1250 / r * k;
@@ -1626,33 +1626,32 @@ public static class SheetBuilder
             s.Dim(N(x1, 0), N(x1, -tA), new P(xs, 0), DimKind.Vertical, ApronThicknessText());
 
             double yMid = N(0, 0).Y;
-            double yL = xs + Pm(10);
+            double xLeaders = xs + Pm(10);
             var lMon = NS(S(750, tMon / 2));
-            yL = Math.Max(yL, Leader2(lMon, new P(lMon.X + Pm(6), yMid + Pm(24)), true,
+            xLeaders = Math.Max(xLeaders, Leader2(lMon, new P(lMon.X + Pm(6), yMid + Pm(24)), true,
                 "Мон. бетон B20, F300, W6 толщиной " + Mm(tMon) + " мм",
                 "на слое «Гравийно-песчаная смесь» " + Mm(bed) + " мм"));
             var lAp = N(plate + board / 2, -tA / 3);
-            yL = Math.Max(yL, Leader2(lAp, new P(lAp.X + Pm(4), yMid + Pm(12)), true,
+            xLeaders = Math.Max(xLeaders, Leader2(lAp, new P(lAp.X + Pm(4), yMid + Pm(12)), true,
                 "Антисептированная доска", "обмазанная битумом"));
             var lPrep = N(x0 + 605, -tA / 2);
-            yL = Math.Max(yL, Leader2(lPrep, new P(lPrep.X + Pm(6), N(0, -tA - bed).Y - Pm(9)), true,
+            xLeaders = Math.Max(xLeaders, Leader2(lPrep, new P(lPrep.X + Pm(6), N(0, -tA - bed).Y - Pm(9)), true,
                 "Монолитный бетон B20 (укрепление русла)", "на слое «Гравийно-песчаная смесь» " + Mm(bed) + " мм"));
             var lBed = N(plate * .3, -tPl * .55);
             Leader2(lBed, new P(N(0, 0).X - Pm(10), lBed.Y - Pm(2)), false, "Монолитный бетон", "B25 F300 W6 ГОСТ 26633-2015");
             var lGrav = N(plate * .3, -tPl - tPad / 2);
             Leader2(lGrav, new P(N(0, 0).X - Pm(10), lGrav.Y - Pm(9)), false, "Подготовка", "щебень фр. 5–20");
             s.Text(new P(left, yTop), "Конструкция упора из монолитного бетона М 1:25", TextAlign.Left, 3.5, 0, false, "ТР_Текст");
-            // Despite its name, yL holds the rightmost x reached by the leaders. The joint detail
-            // starts from it.
-            return yL;
+            // The joint detail starts from the rightmost x reached by the leaders.
+            return xLeaders;
         }
 
         /// <summary>Температурный шов между плитами укрепления.</summary>
         private double JointNode(double left, double yTop)
         {
             double k = K;
-            double tA = inp.OutletApronThickness * 1000, twoT = inp.ApronThickness * 1000, bed = inp.ApronBedding * 1000;
-            double joint = 30;
+            double tA = inp.OutletApronThickness * 1000, inletT = inp.ApronThickness * 1000, bed = inp.ApronBedding * 1000;
+            double joint = Details.JointBoard;
             double ox = left + Pm(14), oy = yTop - Pm(30);
             P N(double xr, double yr) => new(ox + xr * k, oy + yr * k);
             double xa = 900, xb = 900 + joint, xEnd = xb + 900;
@@ -1671,7 +1670,7 @@ public static class SheetBuilder
             s.Dim(N(xa, 0), N(xb, 0), new P(0, N(0, 0).Y + Pm(5)), DimKind.Horizontal, Mm(joint));
             double xd = N(0, 0).X - Pm(5);
             s.Dim(N(0, 0), N(0, -tA / 2), new P(xd, 0), DimKind.Vertical,
-                Math.Abs(tA - twoT) < .5 ? Mm(tA / 2) : Mm(tA / 2) + " (" + Mm(twoT / 2) + ")");
+                Math.Abs(tA - inletT) < .5 ? Mm(tA / 2) : Mm(tA / 2) + " (" + Mm(inletT / 2) + ")");
             s.Dim(N(0, 0), N(0, -tA), new P(xd - Pm(7), 0), DimKind.Vertical, ApronThicknessText());
             s.Dim(N(xEnd, -tA), N(xEnd, -tA - bed), new P(N(xEnd, 0).X + Pm(5), 0), DimKind.Vertical, Mm(bed));
 
