@@ -177,7 +177,7 @@ namespace Culvert.Acad.Storage {
         public static ObjectId Resolve(Database db, string handle) {
             try {
                 ObjectId id;
-                if (db.TryGetObjectId(new global::Autodesk.AutoCAD.DatabaseServices.Handle(
+                if (db.TryGetObjectId(new Handle(
                         Convert.ToInt64(handle, 16)), out id) && !id.IsErased) {
                     return id;
                 }

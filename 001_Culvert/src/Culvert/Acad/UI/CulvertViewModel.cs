@@ -30,7 +30,7 @@ namespace Culvert.Acad.UI
     /// <summary>
     /// Состояние палитры водопропускных труб.
     /// </summary>
-    public sealed class CulvertViewModel : Kartogram.Civil.Infrastructure.ObservableObject
+    public sealed class CulvertViewModel : ObservableObject
     {
         /// <summary>
         /// Numbers shown in the palette use a comma decimal separator, e.g. 1000 mm → "1,00 м".
@@ -95,7 +95,7 @@ namespace Culvert.Acad.UI
             new Option<double> { Value = 50, Name = "1:50" },
             new Option<double> { Value = 100, Name = "1:100" },
             new Option<double> { Value = 200, Name = "1:200" },
-        }.ToList();
+        };
 
         public ObservableCollection<string> Warnings { get; } = new ObservableCollection<string>();
 
