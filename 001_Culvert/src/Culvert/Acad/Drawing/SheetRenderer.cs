@@ -10,7 +10,7 @@ using AcadColors = Autodesk.AutoCAD.Colors;
 
 namespace Culvert.Acad.Drawing
 {
-    /// <summary>Превращает чертёж из ядра (в метрах) в объекты AutoCAD. Области штрихуются
+    /// <summary>Превращает чертёж из ядра (в миллиметрах) в объекты AutoCAD. Области штрихуются
     /// (HATCH, ГОСТ 2.306).</summary>
     internal sealed class SheetRenderer
     {
@@ -23,10 +23,10 @@ namespace Culvert.Acad.Drawing
         private readonly string _id;
         private readonly Point3d _origin;
         /// <summary>
-        /// Factor from core metres to database units: 1000 for a millimetre drawing, 1 for a metre
-        /// drawing. A 2.5 m length becomes 2500 units in a millimetre drawing.
+        /// Factor from core millimetres to database units: 1 for a millimetre drawing, 0.001 for a
+        /// metre drawing. A 2500 mm length becomes 2.5 units in a metre drawing.
         /// </summary>
-        private readonly double _unit; // метры чертежа -> единицы базы чертежа
+        private readonly double _unit; // миллиметры ядра -> единицы базы чертежа
         private readonly double _scale;
         private ObjectId _textStyle, _dimStyle;
         private readonly Dictionary<string, ObjectId> _layers = new Dictionary<string, ObjectId>();
@@ -38,7 +38,7 @@ namespace Culvert.Acad.Drawing
         /// <summary>Что не нарисовано (например, штриховка не нашлась) — выводится на панель, не молчком.</summary>
         public List<string> Warnings { get; } = new List<string>();
 
-        /// <param name="unitFactor">во сколько раз единица базы чертежа меньше метра (мм — 1000, м — 1).</param>
+        /// <param name="unitFactor">сколько единиц базы чертежа в миллиметре (мм — 1, м — 0,001).</param>
         public SheetRenderer(Database db, Transaction tr, string id, Point3d origin, double unitFactor, double scale)
         {
             _db = db; _tr = tr; _id = id; _origin = origin; _unit = unitFactor; _scale = scale;
@@ -53,8 +53,8 @@ namespace Culvert.Acad.Drawing
         // Масштаб типа линии — по шкале и единице базы, с поправкой на LTSCALE документа.
         private double LtScale => _scale * _unit / (_db.Ltscale > 1e-9 ? _db.Ltscale : 1.0);
         /// <summary>
-        /// Core point plus sheet origin, with Z always 0. Example: origin X 100, p.X 1.2 m, unit
-        /// 1000 gives X 1300.
+        /// Core point plus sheet origin, with Z always 0. Example: origin X 100, p.X 1200 mm,
+        /// unit 1 gives X 1300.
         /// </summary>
         private Point3d Pt(P p) => new Point3d(_origin.X + p.X * _unit, _origin.Y + p.Y * _unit, 0);
         private Point2d Pt2(P p) => new Point2d(_origin.X + p.X * _unit, _origin.Y + p.Y * _unit);
@@ -82,8 +82,8 @@ namespace Culvert.Acad.Drawing
                             // Штриховые и осевые: тип линии идёт сквозь всю полилинию,
                             // масштаб типа линии — по шкале листа.
                             pl.Plinegen = true;
-                            // Example: scale 100, unit 1000 and LTSCALE 1 give a linetype scale of
-                            // 100000.
+                            // Example: scale 100, unit 1 and LTSCALE 1 give a linetype scale of
+                            // 100.
                             pl.LinetypeScale = LtScale;
                         }
                         break;
@@ -121,8 +121,8 @@ namespace Culvert.Acad.Drawing
 
         private void AddText(PText t)
         {
-            // Paper height times sheet scale times unit. Example: 0.0025 × 100 × 1000 gives a
-            // height of 250.
+            // Paper height times sheet scale times unit. Example: 2.5 × 100 × 1 gives a height
+            // of 250.
             var tx = new DBText
             {
                 TextString = t.Text,
@@ -191,7 +191,7 @@ namespace Culvert.Acad.Drawing
                 double mmPerUnit = _db.Measurement == MeasurementValue.English ? 25.4 : 1.0;
                 if (pattern != "SOLID")
                 {
-                    // Example: concrete 0.02 × scale 100 × unit 1000 × 1 gives 2000. The floor
+                    // Example: concrete 0.02 × scale 100 × unit 1 × 1 gives 2. The floor
                     // keeps the scale above zero when the sheet scale is 0.
                     hatch.PatternScale = Math.Max(1e-6, scaleK * _scale * _unit * mmPerUnit);
                     hatch.SetHatchPattern(HatchPatternType.PreDefined, pattern); // переустанавливаем с новым масштабом
