@@ -190,7 +190,7 @@ namespace Culvert.Core
                 B("БЛ12",LekalName, 2240, 660, 1320, 1.20, 3.0),
             };
             // Лекальные блоки длиной 2,01 и 3,02 м.
-            foreach (var (d, a, b, c1, m1, c3, m3) in new (string D, int A, int B, double C1, double M1, double C3, double M3)[]
+            foreach (var (mark, a, b, c1, m1, c3, m3) in new (string Mark, int A, int B, double C1, double M1, double C3, double M3)[]
             {
                 ("БЛ1", 1190, 430, 0.76, 1.90, 1.14, 2.90),
                 ("БЛ2", 1390, 480, 0.96, 2.40, 1.44, 3.60),
@@ -204,8 +204,8 @@ namespace Culvert.Core
             {
                 // The suffix follows the MarkFor convention: 2010 mm gives "БЛ1.201" and 3020 mm
                 // gives "БЛ1.302".
-                list.Add(B(d + ".201", LekalName, a, b, 2010, c1, m1));
-                list.Add(B(d + ".302", LekalName, a, b, 3020, c3, m3));
+                list.Add(B(mark + ".201", LekalName, a, b, 2010, c1, m1));
+                list.Add(B(mark + ".302", LekalName, a, b, 3020, c3, m3));
             }
             // Marks must be unique. A duplicate throws here during type initialization, which
             // makes every Catalog member unusable.

@@ -67,8 +67,7 @@ namespace Culvert.Core {
         }
 
         static void Validate(CulvertInput i) {
-            var cat = Catalog.Diameters;
-            if (!cat.Contains(i.Diameter)) throw new ArgumentException("Отверстие должно быть 0,75; 1,0; 1,25; 1,5 или 2,0 м.");
+            if (!Catalog.Diameters.Contains(i.Diameter)) throw new ArgumentException("Отверстие должно быть 0,75; 1,0; 1,25; 1,5 или 2,0 м.");
             if (i.Barrels < 1 || i.Barrels > 2) throw new ArgumentException("Число очков — 1 или 2.");
             if (!Catalog.FoundationsFor(i.Diameter).Contains(i.Foundation))
                 throw new ArgumentException(string.Format("Для отверстия {0:0.##} м в альбоме нет такого типа основания.", i.Diameter / 1000.0));

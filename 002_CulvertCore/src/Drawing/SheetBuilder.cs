@@ -258,13 +258,13 @@ public static class SheetBuilder
                 else
                 {
                     // берма за откосной стенкой: верх портала, полка, откос насыпи
-                    var mark = inlet ? berm : bermR;
-                    var brm = new List<P> { mark.p1 };
+                    var slopeBerm = inlet ? berm : bermR;
+                    var brm = new List<P> { slopeBerm.p1 };
                     // Vertices closer than 1 mm to the previous one are dropped because OffsetDown
                     // divides by each segment's length. A zero-length segment would turn every
                     // offset point into NaN.
-                    if ((mark.p2 - mark.p1).Length > 1) brm.Add(mark.p2);
-                    if ((mark.p3 - brm[brm.Count - 1]).Length > 1) brm.Add(mark.p3);
+                    if ((slopeBerm.p2 - slopeBerm.p1).Length > 1) brm.Add(slopeBerm.p2);
+                    if ((slopeBerm.p3 - brm[brm.Count - 1]).Length > 1) brm.Add(slopeBerm.p3);
                     // OffsetDown reads segs[0], so it needs at least two points. A berm that
                     // collapsed to p1 alone falls through to the plain line below.
                     if (inp.Strengthening && brm.Count > 1)
@@ -275,15 +275,15 @@ public static class SheetBuilder
                         var bedLayer = new List<P>(b1); bedLayer.AddRange(b2.AsEnumerable().Reverse());
                         s.Poly("ТР_Конструкция", st, true); s.Hatch(HatchKind.Monolith, st);
                         s.Poly("ТР_Земля", bedLayer, true); s.Hatch(HatchKind.SandGravel, bedLayer);
-                        Leader2((mark.p1 + mark.p2) * .5 + new P(0, -60), new P(mark.p1.X - dir * Pm(6), mark.p1.Y + Pm(26)), !inlet,
+                        Leader2((slopeBerm.p1 + slopeBerm.p2) * .5 + new P(0, -60), new P(slopeBerm.p1.X - dir * Pm(6), slopeBerm.p1.Y + Pm(26)), !inlet,
                             "Мон. бетон B20, F300, W6 толщиной 100 мм", $"на слое «Гравийно-песчаная смесь» толщиной 100 мм");
                     }
                     else s.Poly("ТР_Насыпь", brm, false);
-                    s.Dim(mark.p1, mark.p2, new P(0, mark.p1.Y + Pm(4)), DimKind.Horizontal);
-                    if (mark.p3.Y - mark.p1.Y > 1)
-                        s.Dim(new P(mark.p3.X + dir * Pm(4), mark.p1.Y), new P(mark.p3.X + dir * Pm(4), mark.p3.Y),
-                            new P(mark.p3.X + dir * Pm(6), 0), DimKind.Vertical);   // высота откоса
-                    Mark(mark.p3, Unz(mark.p3.Y), !inlet);
+                    s.Dim(slopeBerm.p1, slopeBerm.p2, new P(0, slopeBerm.p1.Y + Pm(4)), DimKind.Horizontal);
+                    if (slopeBerm.p3.Y - slopeBerm.p1.Y > 1)
+                        s.Dim(new P(slopeBerm.p3.X + dir * Pm(4), slopeBerm.p1.Y), new P(slopeBerm.p3.X + dir * Pm(4), slopeBerm.p3.Y),
+                            new P(slopeBerm.p3.X + dir * Pm(6), 0), DimKind.Vertical);   // высота откоса
+                    Mark(slopeBerm.p3, Unz(slopeBerm.p3.Y), !inlet);
                 }
                 // крылья и лоток между ними
                 if (wg)
@@ -1164,7 +1164,7 @@ public static class SheetBuilder
         private double Cross(double left)
         {
             double S = mid.Spacing, hw = mid.Width(nb) / 2;
-            double R = this.R, bedW = hw + mid.CushionHeight;
+            double bedW = hw + mid.CushionHeight;
             double halfW = Math.Max(bedW, (nb - 1) * S / 2 + R) + Pm(22);
             // The centre is at D/2, which puts the invert of each barrel at zero, the same datum
             // as in the section.

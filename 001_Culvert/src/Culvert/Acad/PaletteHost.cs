@@ -44,7 +44,7 @@ namespace Culvert.Acad
                 Style = PaletteSetStyles.ShowPropertiesMenu
                       | PaletteSetStyles.ShowAutoHideButton | PaletteSetStyles.ShowCloseButton,
                 MinimumSize = new Size(320, 400),
-                DockEnabled = Autodesk.AutoCAD.Windows.DockSides.Left | Autodesk.AutoCAD.Windows.DockSides.Right,
+                DockEnabled = DockSides.Left | DockSides.Right,
             };
             _set.AddVisual("Водопропускные трубы", _view);
 
