@@ -223,7 +223,7 @@ namespace Culvert.Core
                         double stopWidth = Details.StopWidth / 1000.0;
                         upStan += stopWidth * Details.StopDepth / 1000.0 * pw;
                         qGrav += stopWidth * Details.StopBedding / 1000.0 * pw;
-                        Vkot += stopWidth * 0.6 * pw;
+                        Vkot += stopWidth * (Details.StopDepth + Details.StopBedding) / 1000.0 * pw;
                         seamF += pw * (inlet ? inp.ApronThickness : inp.OutletApronThickness);
                     }
                 }
